@@ -12,6 +12,8 @@ using System.Management;
 using System.ServiceProcess;
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace torsavia
 {
     /// <summary>
