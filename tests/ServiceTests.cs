@@ -154,6 +154,7 @@ namespace torsavia.tests
             int start = ReadLog().Length;
             new netdisk__account_handler("").execute();
             Assert.Contains("execute message is empty.", ReadLog().Substring(start));
+            Assert.False(File.Exists(AliceConf));
 
             start = ReadLog().Length;
             new netdisk__account_handler("https://dav.example;alice\n;secret").execute();

@@ -107,7 +107,7 @@ namespace System.Management
         /// </summary>
         public List<ManagementObject> Get()
         {
-            Match match = Regex.Match(this.query.queryString, @"FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?([^'\s]*))?", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(this.query.queryString, @"FROM\s+(\w+)(?:\s+WHERE\s+(\w+)=(\S+))?", RegexOptions.IgnoreCase);
             return WmiFile.Read(match.Groups[1].Value, match.Groups[2].Success ? match.Groups[2].Value : null, match.Groups[3].Value);
         }
     }
