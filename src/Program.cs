@@ -19,7 +19,7 @@ namespace torsavia
                 string text = "192.168.1.240/255.255.255.0/192.168.1.1;192.168.1.1/192.168.1.2";
                 string[] itemArray = text.Split(';');
                 string[] entryArray = itemArray[0].Split('/');
-                NetworkInterface.GetAllNetworkInterfaces().Where(adapter => adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet).First()
+                NetworkInterface.GetAllNetworkInterfaces().Where(adapter => adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet).FirstOrDefault()?
                     .GetIPProperties().UnicastAddresses.Where(item => item.Address.AddressFamily == AddressFamily.InterNetwork);
                 foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
                 {

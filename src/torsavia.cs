@@ -33,7 +33,12 @@ namespace torsavia
             {
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
                 string name = null;
-                client_1.TrySendFrame(TimeSpan.FromSeconds(timeOut), HostMacAddress());
+                string mac = HostMacAddress();
+                if (mac == null)
+                {
+                    return;
+                }
+                client_1.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
                 bool isRight = client_1.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out name);
                 if (isRight && !name.Equals("None"))
                 {
@@ -53,7 +58,12 @@ namespace torsavia
             {
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
                 string name = null;
-                client_2.TrySendFrame(TimeSpan.FromSeconds(timeOut), HostMacAddress());
+                string mac = HostMacAddress();
+                if (mac == null)
+                {
+                    return;
+                }
+                client_2.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
                 bool isRight = client_2.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out name);
                 if (isRight && !name.Equals("None"))
                 {
@@ -74,7 +84,12 @@ namespace torsavia
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
 
                 string message = null;
-                client_3.TrySendFrame(TimeSpan.FromSeconds(timeOut), HostMacAddress());
+                string mac = HostMacAddress();
+                if (mac == null)
+                {
+                    return;
+                }
+                client_3.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
                 bool isrights = client_3.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out message);
                 if (isrights && !message.Equals("None"))
                 {
@@ -86,7 +101,7 @@ namespace torsavia
         /// <summary>
         /// 检索主机物理地址.
         /// </summary>
-        /// <returns>主机物理地址.</returns>
+        /// <returns>主机物理地址;没有启用IP的网卡时为 null.</returns>
         private static string HostMacAddress()
         {
             ManagementObject adapterProperties = null;
@@ -100,7 +115,7 @@ namespace torsavia
                 }
             }
 
-            return adapterProperties["MACAddress"].ToString();
+            return adapterProperties?["MACAddress"].ToString();
         }
     }
 
