@@ -34,8 +34,8 @@ namespace torsavia
                                 foreach (ManagementObject adapterConf in adapterCollection)
                                 {
                                     var adapter_IPEnabled = (bool)adapterConf["IPEnabled"];
-                                    var adapter_IPAdress = (string[])adapterConf["IPAddress"];
-                                    if (adapter_IPEnabled && adapter_IPAdress[0] == item.Address.ToString())
+                                    var adapter_IPAddress = (string[])adapterConf["IPAddress"];
+                                    if (adapter_IPEnabled && adapter_IPAddress[0] == item.Address.ToString())
                                     {
                                         ManagementBaseObject property = null;
                                         property = adapterConf.GetMethodParameters("EnableStatic");

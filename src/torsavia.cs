@@ -29,7 +29,7 @@ namespace torsavia
         public static void change_host_name(object ob)
         {
             System.Configuration.AppSettingsReader appSettingsReader = new System.Configuration.AppSettingsReader();
-            using (RequestSocket client_1 = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("NamedPort", typeof(string))))
+            using (RequestSocket client = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("NamedPort", typeof(string))))
             {
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
                 string name = null;
@@ -38,8 +38,8 @@ namespace torsavia
                 {
                     return;
                 }
-                client_1.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
-                bool isRight = client_1.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out name);
+                client.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
+                bool isRight = client.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out name);
                 if (isRight && !name.Equals("None"))
                 {
                     new HostnameHandler(name).execute();
@@ -54,20 +54,20 @@ namespace torsavia
         public static void change_host_ip(object ob)
         {
             System.Configuration.AppSettingsReader appSettingsReader = new System.Configuration.AppSettingsReader();
-            using (RequestSocket client_2 = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("IpPort", typeof(string))))
+            using (RequestSocket client = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("IpPort", typeof(string))))
             {
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
-                string name = null;
+                string ip = null;
                 string mac = HostMacAddress();
                 if (mac == null)
                 {
                     return;
                 }
-                client_2.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
-                bool isRight = client_2.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out name);
-                if (isRight && !name.Equals("None"))
+                client.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
+                bool isRight = client.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out ip);
+                if (isRight && !ip.Equals("None"))
                 {
-                    new IpHandler(name).execute();
+                    new IpHandler(ip).execute();
                 }
             }
         }
@@ -79,7 +79,7 @@ namespace torsavia
         public static void setting_netdisk_config(object ob)
         {
             System.Configuration.AppSettingsReader appSettingsReader = new System.Configuration.AppSettingsReader();
-            using (RequestSocket client_3 = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("NetDiskDistPort", typeof(string))))
+            using (RequestSocket client = new RequestSocket(">tcp://" + appSettingsReader.GetValue("ServiceAddress", typeof(string)) + ":" + appSettingsReader.GetValue("NetDiskDistPort", typeof(string))))
             {
                 double timeOut = (double)appSettingsReader.GetValue("TimeOut", typeof(double));
 
@@ -89,9 +89,9 @@ namespace torsavia
                 {
                     return;
                 }
-                client_3.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
-                bool isrights = client_3.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out message);
-                if (isrights && !message.Equals("None"))
+                client.TrySendFrame(TimeSpan.FromSeconds(timeOut), mac);
+                bool isRight = client.TryReceiveFrameString(TimeSpan.FromSeconds(timeOut), out message);
+                if (isRight && !message.Equals("None"))
                 {
                     new netdisk__account_handler(message).execute();
                 }
@@ -150,8 +150,8 @@ namespace torsavia
                             foreach (ManagementObject adapterConf in adapterCollection)
                             {
                                 var adapter_IPEnabled = (bool)adapterConf["IPEnabled"];
-                                var adapter_IPAdress = (string[])adapterConf["IPAddress"];
-                                if (adapter_IPEnabled && adapter_IPAdress[0] == item.Address.ToString())
+                                var adapter_IPAddress = (string[])adapterConf["IPAddress"];
+                                if (adapter_IPEnabled && adapter_IPAddress[0] == item.Address.ToString())
                                 {
                                     ManagementBaseObject property = null;
                                     property = adapterConf.GetMethodParameters("EnableStatic");
@@ -202,7 +202,7 @@ namespace torsavia
         /// 使计算机重启.
         /// </summary>
         [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
-        private static extern bool ExitWindowsEx(int Dflag, int rea);
+        private static extern bool ExitWindowsEx(int flags, int reason);
 
         /// <summary>
         /// 获取当前进程.
@@ -263,7 +263,7 @@ namespace torsavia
         /// <summary>
         /// 重启计算机的权限.
         /// </summary>
-        static void RestMachine()
+        static void RestartMachine()
         {
             HostnameHandler.TokPriv1Luid tp;
             tp.Count = 1;
@@ -334,9 +334,9 @@ namespace torsavia
                 log.Error("execute message contains a line break.");
                 return;
             }
-            ManagementScope hosts = new ManagementScope("\\\\.\\Root\\CIMv2");
+            ManagementScope scope = new ManagementScope("\\\\.\\Root\\CIMv2");
             ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_UserAccount Where LocalAccount=True");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(hosts, query);
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
             foreach (ManagementObject managementObject in searcher.Get())
             {
                 string dir = "C:\\\\Users\\\\" + managementObject["Name"];
