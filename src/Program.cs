@@ -19,8 +19,6 @@ namespace torsavia
                 string text = "192.168.1.240/255.255.255.0/192.168.1.1;192.168.1.1/192.168.1.2";
                 string[] itemArray = text.Split(';');
                 string[] entryArray = itemArray[0].Split('/');
-                NetworkInterface.GetAllNetworkInterfaces().Where(adapter => adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet).FirstOrDefault()?
-                    .GetIPProperties().UnicastAddresses.Where(item => item.Address.AddressFamily == AddressFamily.InterNetwork);
                 foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
@@ -37,8 +35,7 @@ namespace torsavia
                                     var adapter_IPAddress = (string[])adapterConf["IPAddress"];
                                     if (adapter_IPEnabled && adapter_IPAddress[0] == item.Address.ToString())
                                     {
-                                        ManagementBaseObject property = null;
-                                        property = adapterConf.GetMethodParameters("EnableStatic");
+                                        ManagementBaseObject property = adapterConf.GetMethodParameters("EnableStatic");
                                         property["IPAddress"] = new string[] { entryArray[0] };
                                         property["SubnetMask"] = new string[] { entryArray[1] };
                                         adapterConf.InvokeMethod("EnableStatic", property, null);

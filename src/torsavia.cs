@@ -108,7 +108,7 @@ namespace torsavia
             ManagementClass adapterConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
             foreach (ManagementObject adapter in adapterConfig.GetInstances())
             {
-                if ((bool)adapter["IPEnabled"] == true)
+                if ((bool)adapter["IPEnabled"])
                 {
                     adapterProperties = adapter;
                     break;
@@ -153,8 +153,7 @@ namespace torsavia
                                 var adapter_IPAddress = (string[])adapterConf["IPAddress"];
                                 if (adapter_IPEnabled && adapter_IPAddress[0] == item.Address.ToString())
                                 {
-                                    ManagementBaseObject property = null;
-                                    property = adapterConf.GetMethodParameters("EnableStatic");
+                                    ManagementBaseObject property = adapterConf.GetMethodParameters("EnableStatic");
                                     property["IPAddress"] = new string[] { entryArray[0] };
                                     property["SubnetMask"] = new string[] { entryArray[1] };
                                     adapterConf.InvokeMethod("EnableStatic", property, null);
@@ -265,25 +264,25 @@ namespace torsavia
         /// </summary>
         static void RestartMachine()
         {
-            HostnameHandler.TokPriv1Luid tp;
+            TokPriv1Luid tp;
             tp.Count = 1;
             tp.Luid = 0L;
-            tp.Attr = HostnameHandler.SE_PRIVILEGE_ENABLED;
-            IntPtr currentProcess = HostnameHandler.GetCurrentProcess();
+            tp.Attr = SE_PRIVILEGE_ENABLED;
+            IntPtr currentProcess = GetCurrentProcess();
             IntPtr Hptoken = IntPtr.Zero;
-            if (!HostnameHandler.OpenProcessToken(currentProcess, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref Hptoken))
+            if (!OpenProcessToken(currentProcess, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref Hptoken))
             {
                 throw new Exception("Open Process Token fail");
             }
-            if (!HostnameHandler.LookupPrivilegeValue(null, HostnameHandler.SE_SHUTDOWN_NAME, ref tp.Luid))
+            if (!LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid))
             {
                 throw new Exception("Lookup Privilege Value fail");
             }
-            if (!HostnameHandler.AdjustTokenPrivileges(Hptoken, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero))
+            if (!AdjustTokenPrivileges(Hptoken, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero))
             {
                 throw new Exception("Adjust Token Privileges fail");
             }
-            HostnameHandler.ExitWindowsEx(6, 0);
+            ExitWindowsEx(6, 0);
         }
 
         /// <summary>
@@ -292,7 +291,7 @@ namespace torsavia
         /// <param name="hostname">指向以 null 结尾的字符串的指针，该字符串包含新名称.</param>
         private static void SetHostname(string hostname)
         {
-            HostnameHandler.SetComputerName(5, hostname);
+            SetComputerName(5, hostname);
         }
 
         /// <summary>
@@ -309,7 +308,7 @@ namespace torsavia
         /// </summary>
         public void execute()
         {
-            HostnameHandler.SetHostname(hostname_);
+            SetHostname(hostname_);
         }
     }
 }
@@ -344,11 +343,11 @@ namespace torsavia
                 {
                     string confPath = dir + "\\.config\\rclone\\";
                     Directory.CreateDirectory(confPath);
-                    StreamWriter sw = new StreamWriter(new FileStream(Path.Combine(new[] { confPath + "rclone.conf" }), FileMode.Create));
-                    sw.WriteLine($"[NetDisk]");
-                    sw.WriteLine($"type = webdav");
+                    StreamWriter sw = new StreamWriter(new FileStream(confPath + "rclone.conf", FileMode.Create));
+                    sw.WriteLine("[NetDisk]");
+                    sw.WriteLine("type = webdav");
                     sw.WriteLine($"url = {source[0]}");
-                    sw.WriteLine($"vendor = nextcloud");
+                    sw.WriteLine("vendor = nextcloud");
                     sw.WriteLine($"user = {source[1]}");
                     sw.WriteLine($"pass = {source[2]}");
                     sw.Flush();
